@@ -1,0 +1,8 @@
+namespace ZigbeeLib
+{
+    public enum PccPackageErrorType
+    {
+        Checksum,
+        Counter
+    }    
+}
