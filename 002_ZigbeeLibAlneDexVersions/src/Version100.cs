@@ -7,7 +7,7 @@ using ZigbeeLib.Exceptions;
 
 namespace ZigbeeLib.AlneDex.Versions
 {
-	class Version100
+	class Version100 : IIntegration
 	{
 		Logger logger = NLog.LogManager.GetLogger ("Dominus");
 
@@ -48,6 +48,8 @@ namespace ZigbeeLib.AlneDex.Versions
 			get;
 			protected set;
 		}
+
+		public event AnswerReceviedByIntegrationEventHandler AnswerReceviedByIntegrationEvent;
 
 		public string Name { get; set; }
 		public string Response { get; protected set; }
@@ -94,6 +96,13 @@ namespace ZigbeeLib.AlneDex.Versions
 			} catch (Exception) {
 			}
 			logger.Trace("{0} {1} utilizará cifrado para el envío de tramas", Name, settingsDisableCrypto?"no":"si");
+		}
+
+		/// <summary>
+		/// Dominus responde de último: no tiene nada que hacer con la respuesta de otra integración.
+		/// </summary>
+		public void ProcessAnswerFromAnotherIntegration (object sender, string pcc, string frame, string type, string answer)
+		{
 		}
 
 		public void Startup ()

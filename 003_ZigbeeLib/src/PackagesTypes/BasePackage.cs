@@ -1,7 +1,5 @@
 using System;
 using System.Collections.Generic;
-using ZigbeeLib.ZigbeeProto.Lib;
-using ZigbeeLib.ZigbeePackage;
 
 namespace ZigbeeLib.PackagesTypes
 {

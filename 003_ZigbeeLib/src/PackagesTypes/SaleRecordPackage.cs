@@ -1,5 +1,4 @@
 using System;
-using ZigbeeLib.ZigbeeException;
 
 namespace ZigbeeLib.PackagesTypes
 {

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using ZigbeeLib.ZigbeePackage;
-using ZigbeeLib.ZigbeeLibDataSet;
 using System.Diagnostics;
-using ZigbeeLib.ZigbeeException;
 using System.IO.Ports;
 
 namespace ZigbeeLib.WebCommandsProcessors

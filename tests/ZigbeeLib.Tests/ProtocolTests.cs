@@ -1,0 +1,58 @@
+using System.Linq;
+using System.Text;
+using Xunit;
+
+namespace ZigbeeLib.Tests
+{
+    public class ProtocolTests
+    {
+        private static PccPackage Decode(byte[] frame)
+        {
+            var protocol = new ZigbeeProtocol();
+            Assert.True(protocol.DataReceived(Encoding.Latin1.GetString(frame)));
+            return protocol.StripZigbee();
+        }
+
+        [Fact]
+        public void AFrameIsEncodedWithItsDleDoubledAndDecodedBack()
+        {
+            var sent = ZigbeeProtocol.Data2StxEtx("PCC901", ";VE;\u0010;", 7);
+            byte[] frame = sent.Frame.Take(sent.Length).ToArray();
+
+            Assert.Equal(Panel.Encode("PCC901", 7, ";VE;\u0010;"), frame);
+            var received = Decode(frame);
+            Assert.Equal("PCC901", received.Pcc);
+            Assert.Equal(7, received.Consecutive);
+            Assert.Equal(";VE;;", received.FrameToString());
+            Assert.Equal("VE", received.PackageType);
+            Assert.False(received.ChecksumError);
+        }
+
+        [Fact]
+        public void AWrongChecksumIsFlaggedAndAnAckIsRecognised()
+        {
+            byte[] frame = Panel.Encode("PCC902", 3, "ACK");
+            frame[frame.Length - 3] ^= 1;
+
+            var received = Decode(frame);
+            Assert.True(received.ChecksumError);
+            Assert.True(received.ACK);
+        }
+
+        [Fact]
+        public void FramesInPartsAreJoinedAndAnOverflowIsDiscarded()
+        {
+            var package = PccPackage.factory("PCC903");
+            package.addBytes(Encoding.Latin1.GetBytes("K01;;VE;1"), 9, ZigbeeProtocol.POSICION_INICIAL);
+            package.addBytes(Encoding.Latin1.GetBytes("K01;;2;3"), 8, ZigbeeProtocol.POSICION_CONTINUACION);
+            package.addBytes(Encoding.Latin1.GetBytes("K01;;4"), 6, ZigbeeProtocol.POSICION_FINAL);
+            Assert.Equal("K01;;VE;1;2;3;4", package.FrameToString());
+
+            package.addBytes(Encoding.Latin1.GetBytes("K02;;VE"), 7, ZigbeeProtocol.POSICION_INICIAL);
+            package.addBytes(Encoding.Latin1.GetBytes("K02;"), 3000, ZigbeeProtocol.POSICION_CONTINUACION);
+            Assert.True(package.PositionError);
+            package.addBytes(Encoding.Latin1.GetBytes("K02;;4"), 6, ZigbeeProtocol.POSICION_FINAL);
+            Assert.True(package.PositionError);
+        }
+    }
+}
