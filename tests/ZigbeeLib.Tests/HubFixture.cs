@@ -17,6 +17,7 @@ namespace ZigbeeLib.Tests
         private static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
         public Panel Panel { get; } = new Panel("/tmp/cdg0");
+        public Dominus Dominus { get; } = new Dominus("http://127.0.0.1:8080/web/");
         public Controller Controller { get; } = new Controller();
 
         public HubFixture()
