@@ -230,7 +230,8 @@ namespace ZigbeeLib
                     this.IsError = true;
                     Thread.Sleep(10);
                 }
-                if (_queue.Count == 0)
+                //Una cancelacion vacia la cola y termina la transmision: no es el fin del envio
+                if (_queue.Count == 0 && IsTransmiting)
                 {
                     _transmitTry = 1;
                     if (_transmitWorker != null)

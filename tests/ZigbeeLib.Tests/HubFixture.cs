@@ -34,7 +34,12 @@ namespace ZigbeeLib.Tests
         /// <summary>Sends a command to the web port and gives back the JSON inside callbackFunc(...).</summary>
         public JObject Command(string query)
         {
-            string body = http.GetStringAsync("http://127.0.0.1:50505/?" + query).Result;
+            return Command(50505, query);
+        }
+
+        public static JObject Command(int port, string query)
+        {
+            string body = http.GetStringAsync("http://127.0.0.1:" + port + "/?" + query).Result;
             Assert.StartsWith("callbackFunc(", body);
             return JObject.Parse(body.Substring(13, body.Length - 14));
         }

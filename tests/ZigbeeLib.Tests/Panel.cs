@@ -81,8 +81,22 @@ namespace ZigbeeLib.Tests
             var until = DateTime.Now.AddSeconds(seconds);
             while (received.TryTake(out var frame, until - DateTime.Now > TimeSpan.Zero ? until - DateTime.Now : TimeSpan.Zero))
             {
-                if (frame.Pcc == pcc && frame.Payload.StartsWith(start))
+                if (frame.Pcc == pcc && frame.Payload.StartsWith(start, StringComparison.Ordinal))
                     return frame.Payload;
+            }
+            return null;
+        }
+
+        /// <summary>The text of a print or receipt transmission to that pcc, up to its last line.</summary>
+        public string Transmission(string pcc)
+        {
+            var text = new StringBuilder();
+            for (string line = Expect(pcc, ""); line != null; line = Expect(pcc, ""))
+            {
+                if (line.Length > 0 && line[0] >= 1 && line[0] <= 4)
+                    text.Append(line.Substring(1));
+                if (line == "\u0004")
+                    return text.ToString();
             }
             return null;
         }
@@ -127,9 +141,9 @@ namespace ZigbeeLib.Tests
             string pcc = Latin1.GetString(body, 0, 6);
             string payload = Latin1.GetString(body, 8, body[7]);
             received.Add((pcc, payload));
-            string answer = payload.Length > 0 && payload[0] >= 1 && payload[0] <= 4 ? "ACK" : null;
-            foreach (var reply in Replies.Where(r => answer == null && payload.StartsWith(r.Key)))
-                answer = reply.Value(payload);
+            string answer = Replies.Where(r => payload.StartsWith(r.Key, StringComparison.Ordinal)).Select(r => r.Value(payload)).FirstOrDefault();
+            if (answer == null && payload.Length > 0 && payload[0] >= 1 && payload[0] <= 4)
+                answer = "ACK";
             if (answer != null)
                 ThreadPool.QueueUserWorkItem(_ => Write(Encode(pcc, body[6], answer)));
         }

@@ -155,7 +155,7 @@ namespace ZigbeeLib.WebCommandsProcessors
                 logger.Trace("Se recibio Respuesta: {0} al comando ChangeBill", sCmd);
             }
 
-            if (sCmd.IndexOf(";CR;NACK") > 0)
+            if (sCmd.IndexOf(";CR;NACK") >= 0)
             {
                 //Se recibio NACK de comando
                 Sender.WebServer.AnswerToClient("El Numero de factura no corresponde al Rango de la numeracion.",true,null);

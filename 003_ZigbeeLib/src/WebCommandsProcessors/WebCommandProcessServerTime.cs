@@ -17,6 +17,7 @@ namespace ZigbeeLib.WebCommandsProcessors
                 logger.Warn("No se pudo consultar la hora del servidor para sincronizarla con los PCCs");
                 Sender.WebServer.AnswerToClient("No se pudo consultar la hora del servidor para sincronizarla con los PCCs",
                     true);
+                return;
             }
             Sender.WebServer.AnswerToClient(Sender.Response, false);
         }
