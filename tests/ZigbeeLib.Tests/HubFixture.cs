@@ -1,4 +1,7 @@
 using System;
+using System.Collections.Concurrent;
+using System.Diagnostics;
+using System.IO;
 using System.IO.Ports;
 using System.Net.Http;
 using Newtonsoft.Json.Linq;
@@ -10,10 +13,18 @@ namespace ZigbeeLib.Tests
 {
     /// <summary>
     /// The hub as the program starts it, with the shipped settings: a Controller over a pseudo-terminal
-    /// linked at the settings' Port, and a Dominus on this machine.
+    /// linked at the settings' Port, a Dominus on this machine and the command server stand-in.
     /// </summary>
-    public class HubFixture
+    public class HubFixture : IDisposable
     {
+        /// <summary>The checkout, where the stand-ins are.</summary>
+        public static readonly string Repo = FindRepo(AppContext.BaseDirectory);
+
+        private readonly Process commandServer;
+
+        /// <summary>What the command server stand-in prints.</summary>
+        public BlockingCollection<string> CommandServer { get; } = new BlockingCollection<string>();
+
         private static readonly HttpClient http = new HttpClient { Timeout = TimeSpan.FromSeconds(30) };
 
         public Panel Panel { get; } = new Panel("/tmp/cdg0");
@@ -22,6 +33,10 @@ namespace ZigbeeLib.Tests
 
         public HubFixture()
         {
+            commandServer = Process.Start(new ProcessStartInfo("node", Path.Combine(Repo, "stubs", "commandserver", "server.js")) { RedirectStandardOutput = true });
+            commandServer.OutputDataReceived += (sender, line) => CommandServer.Add(line.Data ?? "");
+            commandServer.BeginOutputReadLine();
+            Assert.StartsWith("Servidor de comandos", CommandServer.Take());
             if (SerialPort.GetPortNames().Length == 0)
             {
                 // OpenZigbee gives up on a machine that lists no serial port; it then finds this one open.
@@ -29,6 +44,16 @@ namespace ZigbeeLib.Tests
                 ZigbeeSerialPort.factory().Open();
             }
             Controller.Startup();
+        }
+
+        private static string FindRepo(string dir)
+        {
+            return File.Exists(Path.Combine(dir, "ia_hubconsole.sln")) ? dir : FindRepo(Path.GetDirectoryName(dir.TrimEnd('/')));
+        }
+
+        public void Dispose()
+        {
+            commandServer.Kill();
         }
 
         /// <summary>Sends a command to the web port and gives back the JSON inside callbackFunc(...).</summary>

@@ -65,6 +65,8 @@ namespace ZigbeeLib.Tests
                 second.WaitForExit();
                 Assert.Equal(1, second.ExitCode);
 
+                Assert.Equal("Error de red al env?ar las bit?coras. Examinar bit?coras", (string)Command("command=upload_logs")["message"]);
+
                 Assert.Equal("Puerto COM deshabilitado", (string)Command("command=port_command&status=disable")["message"]);
                 Assert.Equal("False", (string)Command("command=service_status")["data"]["isopen"]);
                 Assert.Equal("Puerto COM habilitado", (string)Command("command=port_command&status=enable")["message"]);

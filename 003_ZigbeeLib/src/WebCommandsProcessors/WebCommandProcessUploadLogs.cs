@@ -52,7 +52,7 @@ namespace ZigbeeLib.WebCommandsProcessors
                 using (ZipFile zip = new ZipFile())
                 {
 
-                    zip.AddDirectory(System.AppDomain.CurrentDomain.BaseDirectory + "\\logs\\");
+                    zip.AddDirectory(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "logs"));
                     zip.Save(filezip);
                 }
 
@@ -86,7 +86,7 @@ namespace ZigbeeLib.WebCommandsProcessors
                 mySmtpClient.UseDefaultCredentials = false;
                 mySmtpClient.Credentials = new System.Net.NetworkCredential("soporte1@soporte.example", "<SMTP_PASSWORD>");
 
-                mySmtpClient.Host = "smtp.gmail.com";
+                mySmtpClient.Host = Sender.Smtp;
 
                 // send mail
                 mySmtpClient.Send(myMail);
