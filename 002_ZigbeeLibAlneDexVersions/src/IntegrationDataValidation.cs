@@ -41,6 +41,16 @@ namespace ZigbeeLib.AlneDex.Versions
 			Ignore = false;
 		}
 
+		/// <summary>
+		/// Rechaza la trama con la respuesta para el panel
+		/// </summary>
+		private bool Refuse (string response, string message, params object[] args)
+		{
+			Response = response;
+			logger.Warn (message, args);
+			return false;
+		}
+
 		private static bool AreWholeNumbers (params string[] values)
 		{
 			long number;
@@ -55,28 +65,19 @@ namespace ZigbeeLib.AlneDex.Versions
 		{
 			Start ();
 			string[] parts = frame.Split (';');
-			if (parts.Length < 24) {
-				Response = string.Format (";NACK;{0};01", parts.Length > 3 ? parts[3] : "");
-				logger.Warn ("Venta incompleta para {0}: {1}", name, frame);
-				return false;
-			}
+			if (parts.Length < 24)
+				return Refuse (string.Format (";NACK;{0};01", parts.Length > 3 ? parts[3] : ""), "Venta incompleta para {0}: {1}", name, frame);
 			SalePackage sale = new SalePackage (frame);
-			if (!AreWholeNumbers (sale.Volume, sale.SaleTotal, sale.Ppu)) {
-				Response = string.Format (";NACK;{0};03", sale.Receipt);
-				logger.Warn ("Venta con datos inconsistentes para {0}: {1}", name, frame);
-				return false;
-			}
+			if (!AreWholeNumbers (sale.Volume, sale.SaleTotal, sale.Ppu))
+				return Refuse (string.Format (";NACK;{0};03", sale.Receipt), "Venta con datos inconsistentes para {0}: {1}", name, frame);
 			return true;
 		}
 
 		public bool ValidateCloseHose (string pcc, string frame)
 		{
 			Start ();
-			if (frame.Split (';').Length < 16) {
-				Response = ";CI;NACK;01";
-				logger.Warn ("Cierre de manguera incompleto en {0}: {1}", pcc, frame);
-				return false;
-			}
+			if (frame.Split (';').Length < 16)
+				return Refuse (";CI;NACK;01", "Cierre de manguera incompleto en {0}: {1}", pcc, frame);
 			SaleRecordPackage close = new SaleRecordPackage (frame);
 			if (!closeHoses.ContainsKey (pcc))
 				closeHoses.Add (pcc, new List<string> ());
@@ -86,11 +87,8 @@ namespace ZigbeeLib.AlneDex.Versions
 				logger.Info ("Cierre de manguera repetido en {0}. Se ignora", pcc);
 				return true;
 			}
-			if (!AreWholeNumbers (close.VolumeIni, close.VolumeEnd, close.MoneyIni, close.MoneyEnd)) {
-				Response = ";CI;NACK;03";
-				logger.Warn ("Cierre de manguera con datos inconsistentes en {0}: {1}", pcc, frame);
-				return false;
-			}
+			if (!AreWholeNumbers (close.VolumeIni, close.VolumeEnd, close.MoneyIni, close.MoneyEnd))
+				return Refuse (";CI;NACK;03", "Cierre de manguera con datos inconsistentes en {0}: {1}", pcc, frame);
 			if (long.Parse (close.VolumeEnd) < long.Parse (close.VolumeIni) || long.Parse (close.MoneyEnd) < long.Parse (close.MoneyIni)) {
 				periodErrors.Add (pcc);
 				logger.Warn ("Cierre de manguera con contadores finales menores a los iniciales en {0}", pcc);
@@ -102,16 +100,10 @@ namespace ZigbeeLib.AlneDex.Versions
 		public bool ValidateCloseEnd (string pcc, string frame)
 		{
 			Start ();
-			if (frame.Split (';').Length < 10) {
-				Response = ";CF;NACK;01";
-				logger.Warn ("Cierre final incompleto en {0}: {1}", pcc, frame);
-				return false;
-			}
-			if (!closeHoses.ContainsKey (pcc) || closeHoses[pcc].Count == 0) {
-				Response = ";CF;NACK;01";
-				logger.Warn ("Cierre final sin cierres de manguera en {0}", pcc);
-				return false;
-			}
+			if (frame.Split (';').Length < 10)
+				return Refuse (";CF;NACK;01", "Cierre final incompleto en {0}: {1}", pcc, frame);
+			if (!closeHoses.ContainsKey (pcc) || closeHoses[pcc].Count == 0)
+				return Refuse (";CF;NACK;01", "Cierre final sin cierres de manguera en {0}", pcc);
 			int numHoses;
 			SalesPeriodPackage period = new SalesPeriodPackage (frame);
 			ContainsErrors = periodErrors.Contains (pcc) || !int.TryParse (period.NumHoses, out numHoses) || numHoses != closeHoses[pcc].Count;

@@ -151,12 +151,18 @@ namespace ZigbeeLib.Tests
             Assert.Equal("stop", (string)hub.Command("command=download_receipt&pcc=PCC310&statusReceipt=1")["message"]);
         }
 
-        [Fact]
-        public void AReceiptTemplateIsProgrammedOnThePanel()
+        /// <summary>A panel whose codes are CDG001 and CDG002, and that takes CDG000 for both.</summary>
+        private void ReplyWithCdgCodes()
         {
             Reply(";CR;2;A;", Info("CDG001"));
             Reply(";CR;2;M;", ";CR;2;M;Z2.1;2;1234;CDG002;0");
             Reply(";CR;2;C;CDG000", Info("CDG000"));
+        }
+
+        [Fact]
+        public void AReceiptTemplateIsProgrammedOnThePanel()
+        {
+            ReplyWithCdgCodes();
 
             hub.Command("command=program_receipt&pcc=PCC311&receipt=1&template=Recibo%20?I");
 
@@ -169,9 +175,7 @@ namespace ZigbeeLib.Tests
         [Fact]
         public void AReceiptProgrammingCanBeCancelled()
         {
-            Reply(";CR;2;A;", Info("CDG001"));
-            Reply(";CR;2;M;", ";CR;2;M;Z2.1;2;1234;CDG002;0");
-            Reply(";CR;2;C;CDG000", Info("CDG000"));
+            ReplyWithCdgCodes();
             hub.Panel.Replies["\u0003"] = payload =>
             {
                 Thread.Sleep(300);

@@ -71,7 +71,8 @@ namespace ZigbeeLib.Tests
         [InlineData(";VB;900123;", "PCC103;VB;1E1;JUAN PEREZ;900123", "PCC103;VB;1E1;JUAN PEREZ;900123")]
         [InlineData(";TA;900123;", "PCC103;TA;900123;JUAN;1;2;3;4;5;6;7", ";TA;900123;JUAN;1;2;3;4;5;6;7")]
         [InlineData(";TV;20261211101010;2001;1;", "PCC103;ACK0;2001;", ";ACK0;2001;")]
-        public void AValidationIsAnsweredWithWhatVersion100FormatsFromDominus(string frame, string dominus, string panel)
+        [InlineData(";IN;1;", "PCC103;IN;ACK", ";IN;ACK")]
+        public void AFrameIsAnsweredWithWhatVersion100FormatsFromDominus(string frame, string dominus, string panel)
         {
             hub.Dominus.Answer = q => dominus;
             hub.Panel.Clear();
@@ -97,6 +98,7 @@ namespace ZigbeeLib.Tests
             Assert.Equal(";ACK0;1008", dominus.Response);
             var received = hub.Dominus.Received.Take();
             Assert.Equal("PCC108" + Sale("1008"), received.Raw);
+            File.Delete(settings);
         }
 
         [Theory]
