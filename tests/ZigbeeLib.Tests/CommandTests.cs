@@ -16,7 +16,7 @@ namespace ZigbeeLib.Tests
             this.hub = hub;
             hub.Panel.Replies.Clear();
             hub.Panel.Clear();
-            hub.Command("command=service_status");
+            hub.Settle();
         }
 
         private static string Info(string cdg)

@@ -15,6 +15,7 @@ namespace ZigbeeLib.Tests
         public RelayTests(HubFixture hub)
         {
             this.hub = hub;
+            hub.Settle();
         }
 
         private static string Log()
