@@ -102,14 +102,9 @@ namespace ZigbeeLib.Tests
         }
 
         /// <summary>Whether the hub sends nothing to that pcc for a while.</summary>
-        public bool Silent(string pcc, int seconds = 3)
+        public bool Silent(string pcc)
         {
-            var until = DateTime.Now.AddSeconds(seconds);
-            while (received.TryTake(out var frame, until - DateTime.Now > TimeSpan.Zero ? until - DateTime.Now : TimeSpan.Zero))
-            {
-                if (frame.Pcc == pcc) return false;
-            }
-            return true;
+            return Expect(pcc, "", 3) == null;
         }
 
         private void Read()
