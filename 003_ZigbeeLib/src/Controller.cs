@@ -44,6 +44,7 @@ namespace ZigbeeLib
             isSerial = hub.GetBoolean("Serial", true);
             CDG = hub.GetString("CDG", "");
             Smtp = hub.GetString("Smtp", "localhost");
+            int webPort = hub.GetInt("WebPort", 50505);
 
             StartIntegrations(config);
 
@@ -85,7 +86,7 @@ namespace ZigbeeLib
                 { "stop_iaconcentrador", new WebCommandProcessStopIaconcentrador() },
                 { "upload_logs", new WebCommandProcessUploadLogs() },
             };
-            WebServer = new WebServer(hub.GetInt("WebPort", 50505));
+            WebServer = new WebServer(webPort);
             WebServer.CommandRequestReceivedEvent += CommandRequestReceived;
 
             if (hub.Contains("Node"))
@@ -102,7 +103,7 @@ namespace ZigbeeLib
                 Port.PccPackageReceivedEvent += node.ProcessPackage;
                 node.CommandRequestReceivedEvent += CommandRequestReceived;
             }
-            logger.Info("IA Concentrador iniciado. Puerto {0}, servidor web en el puerto {1}", portName, hub.GetInt("WebPort", 50505));
+            logger.Info("IA Concentrador iniciado. Puerto {0}, servidor web en el puerto {1}", portName, webPort);
         }
 
         /// <summary>

@@ -144,8 +144,7 @@ namespace ZigbeeLib.Tests
             {
                 hub.Dominus.Down = false;
             }
-            string log = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "logs", DateTime.Now.ToString("yyyy-MM-dd") + ".log"));
-            Assert.Contains("Error de conexión Web en Dominus", log);
+            Assert.Contains("Error de conexión Web en Dominus", HubFixture.Log());
         }
 
         [Fact]

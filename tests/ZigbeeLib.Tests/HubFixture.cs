@@ -56,6 +56,12 @@ namespace ZigbeeLib.Tests
             commandServer.Kill();
         }
 
+        /// <summary>Today's log of the hub.</summary>
+        public static string Log()
+        {
+            return File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "logs", DateTime.Now.ToString("yyyy-MM-dd") + ".log"));
+        }
+
         /// <summary>Takes any answer the web server still holds from an earlier command, as the next request would.</summary>
         public void Settle()
         {

@@ -18,11 +18,6 @@ namespace ZigbeeLib.Tests
             hub.Settle();
         }
 
-        private static string Log()
-        {
-            return File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "logs", DateTime.Now.ToString("yyyy-MM-dd") + ".log"));
-        }
-
         private string CommandServerLine(string start)
         {
             string line;
@@ -34,9 +29,9 @@ namespace ZigbeeLib.Tests
         public void PanelFramesAreRelayedToTheCommandServer()
         {
             Assert.NotNull(CommandServerLine("hub conectado"));
-            for (int i = 0; i < 20 && !Log().Contains("Conectado al servidor de comandos"); i++)
+            for (int i = 0; i < 20 && !HubFixture.Log().Contains("Conectado al servidor de comandos"); i++)
                 Thread.Sleep(250);
-            Assert.Contains("Conectado al servidor de comandos", Log());
+            Assert.Contains("Conectado al servidor de comandos", HubFixture.Log());
 
             hub.Panel.Send("PCC501", ";IN;5;");
 
