@@ -87,13 +87,15 @@ namespace ZigbeeLib.Tests
             return null;
         }
 
-        /// <summary>The text of a print or receipt transmission to that pcc, up to its last line.</summary>
+        /// <summary>The text of a print or receipt transmission to that pcc, up to its last line;
+        /// a line that the hub sends again, its ACK not yet read, counts once.</summary>
         public string Transmission(string pcc)
         {
             var text = new StringBuilder();
-            for (string line = Expect(pcc, ""); line != null; line = Expect(pcc, ""))
+            string last = null;
+            for (string line = Expect(pcc, ""); line != null; last = line, line = Expect(pcc, ""))
             {
-                if (line.Length > 0 && line[0] >= 1 && line[0] <= 4)
+                if (line.Length > 0 && line[0] >= 1 && line[0] <= 4 && line != last)
                     text.Append(line.Substring(1));
                 if (line == "\u0004")
                     return text.ToString();
