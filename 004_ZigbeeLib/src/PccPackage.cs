@@ -248,7 +248,8 @@ namespace ZigbeeLib
                     //Convierte los tres bytes del pcc en un string
                     pcc = this._encoding.GetString(Slice(payload, 0, 3));
 
-                    if (DiscardIfOverflow(pcc, payload_length))
+                    //Sin un paquete inicial no hay donde agregar la continuacion
+                    if (DiscardIfOverflow(pcc, payload_length) || !_multiframe.ContainsKey(pcc))
                     {
                         this.PositionError = true;
                         return;

@@ -71,7 +71,11 @@ namespace ZigbeeLib
         /// <returns></returns>
         private static PccPackage Data2Zigbee(string pcc, string data, byte consecutive, int version, int position)
         {
-
+            //Pcc, consecutivo, tamaño, version (solo en la 2), datos y checksum deben caber en los 256 bytes de la trama
+            if (8 + (version == 2 ? 3 : 0) + data.Length + 1 > 256)
+            {
+                throw new ArgumentException(String.Format("Los datos no caben en una trama Zigbee: {0} caracteres", data.Length));
+            }
 
             PccPackage pcc_zigbee = PccPackage.factory(pcc, consecutive);
             byte[] bytes_pcc = pcc_zigbee.PccToBytes();
@@ -148,7 +152,8 @@ namespace ZigbeeLib
         /// <returns></returns>
         public static PccPackage Zigbee2StxEtx(PccPackage pcc_com)
         {
-            byte[] buffer = new byte[256];
+            //Cada DLE se duplica: la trama puede doblar su tamaño, mas DLE STX y DLE ETX
+            byte[] buffer = new byte[pcc_com.Length * 2 + 4];
 
             buffer[0] = DLE;
             buffer[1] = STX;

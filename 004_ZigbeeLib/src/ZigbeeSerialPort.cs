@@ -355,7 +355,7 @@ namespace ZigbeeLib
                 this.PortName = port; //Puerto COM establecido en la aplicacion. (Fijo en el config)
             }
 
-            if (this.PortName.Length == 0)
+            if (zigbee_port.Length == 0 && port.Length == 0)
             {//No se detectaron puertos...necesarios.
                 return false;
             }

@@ -122,7 +122,8 @@ namespace ZigbeeLib
         public void Transmit(String data)
         {
             _queue = createQueue(data);
-            Transmit();
+            _transmitTry = 1;
+            TransmitWaitingAcks();
         }
 
         /// <summary>
@@ -197,12 +198,26 @@ namespace ZigbeeLib
         {
             TransmissionMessage = "No fue posible el envio del Recibo porque el pcc no responde";
             _queue = createBillOrReceiptQueue(data, receipt);
-            ZigbeeSerialPort.PccPackageReceivedEventHandler packageHandler = new ZigbeeSerialPort.PccPackageReceivedEventHandler(PccPackageReceivedEvent);
-            _port.PccPackageReceivedEvent += packageHandler;
-            Transmit();
-            _port.PccPackageReceivedEvent -= packageHandler;
+            TransmitWaitingAcks();
             if (_transmitTry > 10)
                 throw new TransmitAttemptsExceededException("Numero de intentos de transmisión de recibo/factura excedido");
+        }
+
+        /// <summary>
+        /// Transmit data of _queue, which advances with every ACK of the pcc.
+        /// </summary>
+        private void TransmitWaitingAcks()
+        {
+            ZigbeeSerialPort.PccPackageReceivedEventHandler packageHandler = new ZigbeeSerialPort.PccPackageReceivedEventHandler(PccPackageReceivedEvent);
+            _port.PccPackageReceivedEvent += packageHandler;
+            try
+            {
+                Transmit();
+            }
+            finally
+            {
+                _port.PccPackageReceivedEvent -= packageHandler;
+            }
         }
 
 

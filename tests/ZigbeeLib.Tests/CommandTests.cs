@@ -86,6 +86,21 @@ namespace ZigbeeLib.Tests
         }
 
         [Fact]
+        public void EachLineOfATransmissionWaitsForItsAckAndATransmitterServesAgain()
+        {
+            Reply(";A;", "ACK");
+            var transmit = new ZigbeeTransmit("PCC320", hub.Controller.Port);
+
+            transmit.Transmit(";A;" + Environment.NewLine + ";B;");
+            Assert.Equal(";A;", hub.Panel.Expect("PCC320", ";"));
+            Assert.Equal(";B;", hub.Panel.Expect("PCC320", ";"));
+            for (int i = 0; i < 11; i++)
+                transmit.Transmit(";C;");
+            for (int i = 0; i < 11; i++)
+                Assert.Equal(";C;", hub.Panel.Expect("PCC320", ";"));
+        }
+
+        [Fact]
         public void LoginAndServerTimeAreAskedToDominus()
         {
             string md5 = Convert.ToHexString(MD5.HashData(Encoding.UTF8.GetBytes("admin"))).ToLowerInvariant();

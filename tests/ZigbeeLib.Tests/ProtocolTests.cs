@@ -1,3 +1,4 @@
+using System;
 using System.Linq;
 using System.Text;
 using Xunit;
@@ -40,7 +41,20 @@ namespace ZigbeeLib.Tests
         }
 
         [Fact]
-        public void FramesInPartsAreJoinedAndAnOverflowIsDiscarded()
+        public void AFrameHoldsUpTo256BytesBeforeItsDleAreDoubled()
+        {
+            string data = ";" + new string('\u0010', 246);
+            var sent = ZigbeeProtocol.Data2StxEtx("PCC904", data, 1);
+            byte[] frame = sent.Frame.Take(sent.Length).ToArray();
+
+            Assert.Equal(Panel.Encode("PCC904", 1, data), frame);
+            Assert.Equal(247, Decode(frame).Length);
+            Assert.Throws<ArgumentException>(() => ZigbeeProtocol.Data2StxEtx("PCC904", data + ";", 1));
+            Assert.Throws<ArgumentException>(() => ZigbeeProtocol.Data2StxEtx("PCC904", new string(';', 245), 1, 2));
+        }
+
+        [Fact]
+        public void FramesInPartsAreJoinedAndAnOverflowOrAPartWithoutItsStartIsDiscarded()
         {
             var package = PccPackage.factory("PCC903");
             package.addBytes(Encoding.Latin1.GetBytes("K01;;VE;1"), 9, ZigbeeProtocol.POSICION_INICIAL);
@@ -52,6 +66,8 @@ namespace ZigbeeLib.Tests
             package.addBytes(Encoding.Latin1.GetBytes("K02;"), 3000, ZigbeeProtocol.POSICION_CONTINUACION);
             Assert.True(package.PositionError);
             package.addBytes(Encoding.Latin1.GetBytes("K02;;4"), 6, ZigbeeProtocol.POSICION_FINAL);
+            Assert.True(package.PositionError);
+            package.addBytes(Encoding.Latin1.GetBytes("K03;;2"), 6, ZigbeeProtocol.POSICION_CONTINUACION);
             Assert.True(package.PositionError);
         }
     }
