@@ -67,7 +67,7 @@ namespace ZigbeeLib.AlneDex.Versions
 		{
 			try {
 				if (config.Configs[Name].Contains ("Url")) {
-					settingsDominusUrl = config.Configs["Dominus"].GetString ("Url");
+					settingsDominusUrl = config.Configs[Name].GetString ("Url");
 				} else {
 					settingsDominusUrl = "http://gasstation-server.example/web";
 				}
@@ -183,15 +183,15 @@ namespace ZigbeeLib.AlneDex.Versions
 				}
 
 			} catch (ConnectionErrorException e) {
-				DominusClient  = new WebClient ();
+				DominusClient  = new WebClient { DisableCrypto = settingsDisableCrypto };
 				throw e;
 			} catch (System.Net.WebException e) {
-				DominusClient  = new WebClient ();
+				DominusClient  = new WebClient { DisableCrypto = settingsDisableCrypto };
 				logger.Trace(e.Message);
 				throw new ConnectionErrorException ("Error de conexión Web en Dominus");
 
 			} catch (InconsistentDataException e) {
-				DominusClient  = new WebClient ();
+				DominusClient  = new WebClient { DisableCrypto = settingsDisableCrypto };
 				throw e;
 			}
 		}
@@ -497,12 +497,14 @@ namespace ZigbeeLib.AlneDex.Versions
 			Thread t = new Thread (() => {
 				string panel_status_key = pcc + frame.Substring(0, 7);
 
-				if (!last_sent_status.ContainsKey(panel_status_key)) {
-					last_sent_status.Add (panel_status_key, DateTime.Now);
-				} else if (DateTime.Now.Subtract (last_sent_status[panel_status_key]).TotalHours < 1) {
-					return;
-				} else {
-					last_sent_status[panel_status_key] = DateTime.Now;
+				lock (last_sent_status) {
+					if (!last_sent_status.ContainsKey(panel_status_key)) {
+						last_sent_status.Add (panel_status_key, DateTime.Now);
+					} else if (DateTime.Now.Subtract (last_sent_status[panel_status_key]).TotalHours < 1) {
+						return;
+					} else {
+						last_sent_status[panel_status_key] = DateTime.Now;
+					}
 				}
 
 				logger.Trace ("Enviando estado del panel {0} a {1}: {2}",pcc , Name,settingsDominusUrl + "/gasstation/csvapi/index/?q=" + pcc + frame);

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Text;
 using Xunit;
+using ZigbeeLib.Exceptions;
 
 namespace ZigbeeLib.Tests
 {
@@ -84,11 +85,11 @@ namespace ZigbeeLib.Tests
         }
 
         [Fact]
-        public void WithCryptoOffDominusReceivesThePlainFrame()
+        public void WithCryptoOffInItsOwnSectionDominusReceivesThePlainFrameAlsoAfterAConnectionError()
         {
             string settings = Path.GetTempFileName();
-            File.WriteAllText(settings, "[Dominus]\nUrl = http://127.0.0.1:8080/web\nCrypto = false\n");
-            var dominus = new ZigbeeLib.AlneDex.Versions.Version100 { Name = "Dominus" };
+            File.WriteAllText(settings, "[Estacion]\nUrl = http://127.0.0.1:8080/web\nCrypto = false\n");
+            var dominus = new ZigbeeLib.AlneDex.Versions.Version100 { Name = "Estacion" };
             dominus.Settings(new Nini.Config.IniConfigSource(settings));
             dominus.Startup();
             hub.Dominus.Answer = q => "PCC108;ACK0;1008";
@@ -96,8 +97,12 @@ namespace ZigbeeLib.Tests
 
             Assert.True(dominus.ProcessPackage("PCC108", Sale("1008"), "VE"));
             Assert.Equal(";ACK0;1008", dominus.Response);
-            var received = hub.Dominus.Received.Take();
-            Assert.Equal("PCC108" + Sale("1008"), received.Raw);
+            Assert.Equal("PCC108" + Sale("1008"), hub.Dominus.Received.Take().Raw);
+            hub.Dominus.Down = true;
+            Assert.Throws<ConnectionErrorException>(() => dominus.ProcessPackage("PCC108", Sale("1009"), "VE"));
+            hub.Dominus.Down = false;
+            Assert.True(dominus.ProcessPackage("PCC108", Sale("1010"), "VE"));
+            Assert.Equal("PCC108" + Sale("1010"), hub.Dominus.Received.Take().Raw);
             File.Delete(settings);
         }
 
