@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Threading;
+using System.Threading.Tasks;
 using Nini.Config;
 using NLog;
 using ZigbeeLib.WebCommandsProcessors;
@@ -25,6 +25,11 @@ namespace ZigbeeLib
         private IWebCommandProcessor activeCommand;
         private string activePcc;
 
+        /// <summary>
+        /// Ronda de las integraciones para la ultima trama: cada trama espera la ronda de la anterior
+        /// </summary>
+        private Task integrationRound = Task.CompletedTask;
+
         private string portName;
         private bool isSerial;
 
@@ -35,6 +40,8 @@ namespace ZigbeeLib
         public List<string> PccList { get; } = new List<string>();
         public string CDG { get; private set; }
         public string Smtp { get; private set; }
+        public string SmtpUser { get; private set; }
+        public string SmtpPassword { get; private set; }
 
         public void Startup()
         {
@@ -44,6 +51,8 @@ namespace ZigbeeLib
             isSerial = hub.GetBoolean("Serial", true);
             CDG = hub.GetString("CDG", "");
             Smtp = hub.GetString("Smtp", "localhost");
+            SmtpUser = hub.GetString("SmtpUser", "");
+            SmtpPassword = hub.GetString("SmtpPassword", "");
             int webPort = hub.GetInt("WebPort", 50505);
 
             StartIntegrations(config);
@@ -86,7 +95,7 @@ namespace ZigbeeLib
                 { "stop_iaconcentrador", new WebCommandProcessStopIaconcentrador() },
                 { "upload_logs", new WebCommandProcessUploadLogs() },
             };
-            WebServer = new WebServer(webPort);
+            WebServer = new WebServer(webPort, hub.GetString("WebHost", "127.0.0.1"));
             WebServer.CommandRequestReceivedEvent += CommandRequestReceived;
 
             if (hub.Contains("Node"))
@@ -161,8 +170,11 @@ namespace ZigbeeLib
             }
             if (parameters.ContainsKey("pcc"))
             {
-                activePcc = parameters["pcc"];
-                activeCommand = processor;
+                lock (processors)
+                {
+                    activePcc = parameters["pcc"];
+                    activeCommand = processor;
+                }
             }
             try
             {
@@ -181,8 +193,10 @@ namespace ZigbeeLib
             if (!PccList.Contains(pcc.Pcc))
                 PccList.Add(pcc.Pcc);
 
-            IWebCommandProcessor command = activeCommand;
-            if (command != null && pcc.Pcc == activePcc)
+            IWebCommandProcessor command;
+            lock (processors)
+                command = pcc.Pcc == activePcc ? activeCommand : null;
+            if (command != null)
             {
                 try
                 {
@@ -199,7 +213,8 @@ namespace ZigbeeLib
             string name = pcc.Pcc;
             string frame = pcc.FrameToString();
             string type = pcc.PackageType;
-            ThreadPool.QueueUserWorkItem(state => ProcessWithIntegrations(name, frame, type));
+            lock (processors)
+                integrationRound = integrationRound.ContinueWith(round => ProcessWithIntegrations(name, frame, type));
         }
 
         /// <summary>
@@ -237,23 +252,26 @@ namespace ZigbeeLib
         public bool MakeRequest(string request_type, Dictionary<string, string> parameters, bool allIntegrations)
         {
             bool done = false;
-            foreach (IIntegration integration in integrations)
+            lock (integrations)
             {
-                bool result;
-                try
+                foreach (IIntegration integration in integrations)
                 {
-                    result = integration.MakeRequest(request_type, parameters);
-                    Response = integration.Response;
+                    bool result;
+                    try
+                    {
+                        result = integration.MakeRequest(request_type, parameters);
+                        Response = integration.Response;
+                    }
+                    catch (Exception e)
+                    {
+                        logger.Error("Error en {0} al hacer la peticion {1}: {2}", integration.Name, request_type, e.Message);
+                        Response = e.Message;
+                        result = false;
+                    }
+                    done = done || result;
+                    if (result && !allIntegrations)
+                        break;
                 }
-                catch (Exception e)
-                {
-                    logger.Error("Error en {0} al hacer la peticion {1}: {2}", integration.Name, request_type, e.Message);
-                    Response = e.Message;
-                    result = false;
-                }
-                done = done || result;
-                if (result && !allIntegrations)
-                    break;
             }
             return done;
         }

@@ -27,12 +27,12 @@ namespace ZigbeeLib
 
         private JsonMessage jsonAnswer = new JsonMessage();
 
-        public WebServer(int portnumber = 50505)
+        public WebServer(int portnumber = 50505, string address = "127.0.0.1")
         {
             port = portnumber;
             try
             {
-                this.myListener = new TcpListener(IPAddress.Any, port);
+                this.myListener = new TcpListener(IPAddress.Parse(address), port);
                 this.myListener.Start();
                 logger.Trace("Servidor Web escuchando por conexiones en el puerto {0}", port);
                 Thread th = new Thread(delegate()
@@ -136,7 +136,7 @@ namespace ZigbeeLib
                         continue;
                     }
 
-                    string sHttpVersion = sBuffer.Substring(iVersionStart, 8);
+                    string sHttpVersion = sBuffer.Substring(iVersionStart, Math.Min(8, sBuffer.Length - iVersionStart));
                     string sRequest = sBuffer.Substring(0, iVersionStart - 1).Trim();
 
                     JsonMessage t = new JsonMessage();
@@ -147,6 +147,8 @@ namespace ZigbeeLib
                     t.data = new Dictionary<string, string>();
                     string answer = "callbackFunc(" + JsonConvert.SerializeObject(t) + ")";
                     Dictionary<string, string> parameters = ParseRequestUri(sRequest);
+                    //Una respuesta que llego despues de la espera de la peticion anterior no es de esta peticion
+                    this.AnswerToClient(null, false, new Dictionary<string, string>());
 
                     if (parameters.ContainsKey("command"))
                     {
@@ -167,12 +169,15 @@ namespace ZigbeeLib
                     {
                         Thread.Sleep(50);
 
-                        if (this.jsonAnswer.message != null)
+                        lock (this.jsonAnswer)
                         {
-                            answer = "callbackFunc(" + JsonConvert.SerializeObject(this.jsonAnswer) + ")";
-                            mimeType = "application/json";
-                            this.AnswerToClient(null);
-                            break;
+                            if (this.jsonAnswer.message != null)
+                            {
+                                answer = "callbackFunc(" + JsonConvert.SerializeObject(this.jsonAnswer) + ")";
+                                mimeType = "application/json";
+                                this.AnswerToClient(null);
+                                break;
+                            }
                         }
                         Thread.Sleep(450);
                     }
@@ -216,9 +221,12 @@ namespace ZigbeeLib
                 bytes_in_utf8 = Encoding.Default.GetBytes(message);
                 message = Encoding.UTF8.GetString(bytes_in_utf8);
             }
-            jsonAnswer.message = message;
-            jsonAnswer.error = is_error;
-            jsonAnswer.timestamp = DateTime.Now.ToString("yyyyMMddHHmmss");
+            lock (jsonAnswer)
+            {
+                jsonAnswer.message = message;
+                jsonAnswer.error = is_error;
+                jsonAnswer.timestamp = DateTime.Now.ToString("yyyyMMddHHmmss");
+            }
         }
 
         internal void AnswerToClient(String message, Boolean is_error, Dictionary<String, String> data)
@@ -229,10 +237,13 @@ namespace ZigbeeLib
                 bytes_in_utf8 = Encoding.Default.GetBytes(message);
                 message = Encoding.UTF8.GetString(bytes_in_utf8);
             }
-            jsonAnswer.message = message;
-            jsonAnswer.error = is_error;
-            jsonAnswer.timestamp = DateTime.Now.ToString("yyyyMMddHHmmss");
-            jsonAnswer.data = data;
+            lock (jsonAnswer)
+            {
+                jsonAnswer.message = message;
+                jsonAnswer.error = is_error;
+                jsonAnswer.timestamp = DateTime.Now.ToString("yyyyMMddHHmmss");
+                jsonAnswer.data = data;
+            }
         }
     }
 }

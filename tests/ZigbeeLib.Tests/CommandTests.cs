@@ -16,7 +16,6 @@ namespace ZigbeeLib.Tests
             this.hub = hub;
             hub.Panel.Replies.Clear();
             hub.Panel.Clear();
-            hub.Settle();
         }
 
         private static string Info(string cdg)
@@ -75,6 +74,7 @@ namespace ZigbeeLib.Tests
         [Theory]
         [InlineData("open", ";CR;2;F;", "Comando Open no pudo ser Procesado")]
         [InlineData("change_bill&bill=9", ";CR;2;I;9;", "El Numero de factura no corresponde al Rango de la numeracion.")]
+        [InlineData("change_receipt&receipt=9", ";CR;2;H;9;", "Comando ChangeReceipt no pudo ser Procesado")]
         public void APanelRefusalIsAnsweredWithAnError(string query, string frame, string message)
         {
             Reply(frame, ";CR;NACK");
@@ -98,6 +98,26 @@ namespace ZigbeeLib.Tests
                 transmit.Transmit(";C;");
             for (int i = 0; i < 11; i++)
                 Assert.Equal(";C;", hub.Panel.Expect("PCC320", ";"));
+        }
+
+        [Fact]
+        public void AnAnswerThatComesAfterItsRequestEndedIsNotTheNextRequestsAnswer()
+        {
+            hub.Panel.Replies[";CR;2;G;9"] = payload =>
+            {
+                Thread.Sleep(5500);
+                return ";CR;2;G;9;9";
+            };
+            hub.Panel.Replies[";CR;2;D;"] = payload =>
+            {
+                Thread.Sleep(500);
+                return ";CR;2;D;2;3;9500;9800";
+            };
+
+            hub.Command("command=manual&pcc=PCC321&cmd=;CR;2;G;9");
+            Thread.Sleep(1000);
+
+            Assert.Equal("Comando GetPrice Procesado", (string)hub.Command("command=get_price&pcc=PCC321")["message"]);
         }
 
         [Fact]
@@ -148,27 +168,47 @@ namespace ZigbeeLib.Tests
             Assert.Contains(text, hub.Panel.Transmission("PR0004"));
         }
 
+        /// <summary>Downloads the receipt format from Dominus to the panel and gives back the text the panel receives.</summary>
+        private string DownloadReceipt(string pcc)
+        {
+            Assert.Equal("Recibo descargado", (string)hub.Command("command=download_receipt&pcc=" + pcc + "&type=R&username=admin&password=admin")["message"]);
+            Assert.Equal(";CR;2;A;", hub.Panel.Expect(pcc, ";"));
+            Thread.Sleep(300);
+            hub.Command("command=download_receipt&pcc=" + pcc + "&sendReceiptConfirm=1");
+            Assert.Equal(";CR;2;C;CDG000;;;;;", hub.Panel.Expect(pcc, ";"));
+            return hub.Panel.Transmission(pcc);
+        }
+
         [Fact]
         public void AReceiptFormatFromDominusIsDownloadedToThePanel()
         {
+            hub.Dominus.Answer = q => q.Contains(";FR;R;admin;") ? q.Substring(0, 6) + ";ACK;Recibo ?I\\nGracias" : "PCC310;NACK;Usuario o clave invalidos";
+            hub.Command("command=download_receipt&pcc=PCC313&cancelReceipt=1");
+            Assert.True(hub.Panel.Silent("PCC313"));
+
             Reply(";CR;2;A;", Info("CDG001"));
             Reply(";CR;2;C;CDG000", Info("CDG000"));
-            hub.Dominus.Answer = q => q.StartsWith("PCC310;FR;R;admin;") ? "PCC310;ACK;Recibo ?I\\nGracias" : "PCC310;NACK;Usuario o clave invalidos";
+            Reply(";CR;2;C;CDG001", Info("CDG001"));
+            Assert.Equal("ARecibo ?I\nGracias", DownloadReceipt("PCC313"));
+            Assert.Equal(";CR;2;C;CDG001;;;;;", hub.Panel.Expect("PCC313", ";"));
+            Thread.Sleep(500);
 
-            Assert.Equal("Recibo descargado", (string)hub.Command("command=download_receipt&pcc=PCC310&type=R&username=admin&password=admin")["message"]);
-            Assert.Equal(";CR;2;A;", hub.Panel.Expect("PCC310", ";"));
-            Thread.Sleep(300);
-            hub.Command("command=download_receipt&pcc=PCC310&sendReceiptConfirm=1");
-
-            Assert.Equal(";CR;2;C;CDG000;;;;;", hub.Panel.Expect("PCC310", ";"));
-            Assert.Equal("ARecibo ?I\nGracias", hub.Panel.Transmission("PCC310"));
+            // A panel that has CDG000 already keeps it, and the next download restores that panel's own code
+            Reply(";CR;2;A;", Info("CDG000"));
+            Assert.Equal("ARecibo ?I\nGracias", DownloadReceipt("PCC314"));
+            Assert.True(hub.Panel.Silent("PCC314"));
+            Reply(";CR;2;A;", Info("CDG001"));
+            hub.Panel.Replies.TryRemove(";CR;2;C;CDG001", out _);
+            Assert.Equal("ARecibo ?I\nGracias", DownloadReceipt("PCC310"));
             Assert.Equal(";CR;2;C;CDG001;;;;;", hub.Panel.Expect("PCC310", ";"));
             Assert.Equal("stop", (string)hub.Command("command=download_receipt&pcc=PCC310&statusReceipt=1")["message"]);
         }
 
-        /// <summary>A panel whose codes are CDG001 and CDG002, and that takes CDG000 for both.</summary>
+        /// <summary>A panel whose codes are CDG001 and CDG002, and that takes CDG000 for both. Its gap after an
+        /// earlier test's frame passes first: the hub asks ;CR;2;M; 100 ms after ;CR;2;A;, and the answer must come between.</summary>
         private void ReplyWithCdgCodes()
         {
+            Thread.Sleep(200);
             Reply(";CR;2;A;", Info("CDG001"));
             Reply(";CR;2;M;", ";CR;2;M;Z2.1;2;1234;CDG002;0");
             Reply(";CR;2;C;CDG000", Info("CDG000"));
@@ -200,7 +240,7 @@ namespace ZigbeeLib.Tests
             hub.Command("command=program_receipt&pcc=PCC312&receipt=1&template=" + new string('X', 2500));
             var cancel = hub.Command("command=program_receipt&pcc=PCC312&cancelReceipt=1");
 
-            Assert.False((bool)cancel["error"], (string)cancel["message"]);
+            Assert.Contains((string)cancel["message"], new[] { "El envio de Recibos fue cancelado por el usuario.", "Restableciendo codigos CDG1: CDG001, CDG2: CDG002" });
             Assert.Equal(";CR;2;C;CDG001;;;;CDG002;", hub.Panel.Expect("PCC312", ";CR;2;C;CDG001"));
         }
     }

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
+using System.Threading;
 using Xunit;
 using ZigbeeLib.Exceptions;
 
@@ -64,6 +65,21 @@ namespace ZigbeeLib.Tests
             Assert.Equal(";CI;ACK;77", hub.Panel.Expect("PCC102", ";"));
             Assert.Equal("PCC102;CI;20261211060000;20261211140000;2;7;1;1;1;1000;2000;10000;20000;1;2;2;500;900;5000;9000;33;NE;1;",
                 hub.Dominus.Expect("PCC102;CI;"));
+
+            // Frames that arrive while Dominus takes its time with a sale reach it in their order
+            hub.Dominus.Answer = q =>
+            {
+                if (!q.Contains(";VE;"))
+                    return q.Split(';')[0] + ";CI;ACK;77";
+                Thread.Sleep(1500);
+                return "PCC109;ACK0;1011";
+            };
+            hub.Panel.Send("PCC109", Sale("1011"));
+            hub.Panel.Send("PCC109", hose1);
+            hub.Panel.Send("PCC109", hose2);
+            hub.Panel.Send("PCC109", ";CF;20261211060000;20261211140000;33;7;2;FE;0;1");
+            Assert.Equal("PCC109;CI;20261211060000;20261211140000;2;7;1;1;1;1000;2000;10000;20000;1;2;2;500;900;5000;9000;33;NE;1;",
+                hub.Dominus.Expect("PCC109;CI;"));
         }
 
         [Theory]

@@ -62,12 +62,6 @@ namespace ZigbeeLib.Tests
             return File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "logs", DateTime.Now.ToString("yyyy-MM-dd") + ".log"));
         }
 
-        /// <summary>Takes any answer the web server still holds from an earlier command, as the next request would.</summary>
-        public void Settle()
-        {
-            Command("command=service_status");
-        }
-
         /// <summary>Sends a command to the web port and gives back the JSON inside callbackFunc(...).</summary>
         public JObject Command(string query)
         {

@@ -1,3 +1,4 @@
+using System.Net.Sockets;
 using Xunit;
 
 namespace ZigbeeLib.Tests
@@ -30,6 +31,12 @@ namespace ZigbeeLib.Tests
         public void StatusWithoutPccIsTheServiceStatus()
         {
             Assert.Equal("True", (string)hub.Command("command=status")["data"]["isopen"]);
+        }
+
+        [Fact]
+        public void TheWebPortTakesCommandsOnTheLoopbackAddressOnly()
+        {
+            Assert.ThrowsAny<SocketException>(() => new TcpClient("127.0.0.2", 50505));
         }
 
         [Fact]

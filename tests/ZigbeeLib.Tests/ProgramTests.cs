@@ -65,7 +65,9 @@ namespace ZigbeeLib.Tests
                 second.WaitForExit();
                 Assert.Equal(1, second.ExitCode);
 
-                Assert.Equal("Error de red al env?ar las bit?coras. Examinar bit?coras", (string)Command("command=upload_logs")["message"]);
+                var upload = Command("command=upload_logs");
+                Assert.Equal("Error de red al env?ar las bit?coras. Examinar bit?coras", (string)upload["message"]);
+                Assert.True((bool)upload["error"]);
 
                 Assert.Equal("Puerto COM deshabilitado", (string)Command("command=port_command&status=disable")["message"]);
                 Assert.Equal("False", (string)Command("command=service_status")["data"]["isopen"]);

@@ -30,6 +30,15 @@ namespace ZigbeeLib.Tests
         }
 
         [Fact]
+        public void AVehiclePackageTakesThePccSetOnIt()
+        {
+            var vehicle = new PackagesTypes.VehiclePackage("PCC001;VH;900123;ABC123;1;1000;800;CHIP01;1;0;0").Set(Pcc: "PCC002");
+
+            Assert.Equal("PCC002", vehicle.Pcc);
+            Assert.Equal("ABC123", vehicle.Plate);
+        }
+
+        [Fact]
         public void AWrongChecksumIsFlaggedAndAnAckIsRecognised()
         {
             byte[] frame = Panel.Encode("PCC902", 3, "ACK");

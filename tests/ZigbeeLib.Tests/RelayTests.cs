@@ -15,7 +15,6 @@ namespace ZigbeeLib.Tests
         public RelayTests(HubFixture hub)
         {
             this.hub = hub;
-            hub.Settle();
         }
 
         private string CommandServerLine(string start)

@@ -46,6 +46,10 @@ namespace ZigbeeLib.PackagesTypes
             string DriverDocument = null, string Cid = null, string Face = null, string Resent = null, string Cancelation = null,
             string Product = null)
         {
+            if (Pcc != null){
+                this.Pcc = Pcc;
+            }
+
             if (Document != null){
                 this.Document = Document;
             }

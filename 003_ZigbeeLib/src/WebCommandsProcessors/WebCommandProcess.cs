@@ -24,7 +24,7 @@ namespace ZigbeeLib.WebCommandsProcessors
 
                 if (!parameters.ContainsKey("password"))
                 {
-                    sErrores = "No se especificó contraseña. ";
+                    sErrores += "No se especificó contraseña. ";
                 }
 
                 if (sErrores.Length > 0)
@@ -65,6 +65,7 @@ namespace ZigbeeLib.WebCommandsProcessors
             catch (Exception ex)
             {
                 logger.Error("Error intentando autenticar usuario: {0}", ex.Message);
+                Sender.WebServer.AnswerToClient("Error intentando autenticar usuario: " + ex.Message, true);
             }
         }
         

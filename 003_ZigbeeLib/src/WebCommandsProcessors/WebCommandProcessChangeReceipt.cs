@@ -27,7 +27,7 @@ namespace ZigbeeLib.WebCommandsProcessors
                 string[] parts = pktstr.Split(';');
                 if (parts.Length > 2)
                 {
-                    if (parts[1] == "CR" && parts[3] == "K")
+                    if (parts[1] == "CR" && parts.Length > 3 && parts[3] == "K")
                     {
                         parametros.Add("pcc", pcc.Pcc);
                         Sender.WebServer.AnswerToClient("Comando ChangeReceipt Procesado", false, parametros);

@@ -45,8 +45,7 @@ namespace ZigbeeLib.WebCommandsProcessors
                 Thread thread = new Thread(ts);
                 thread.Start();
             }
-
-            if (parameters.ContainsKey("statusReceipt") == true)
+            else if (parameters.ContainsKey("statusReceipt") == true)
             {
                 GetStatus(sender);
             }
@@ -75,6 +74,7 @@ namespace ZigbeeLib.WebCommandsProcessors
             else
             {
                 #region "Lado Servidor"
+                oldCdg = string.Empty;
                 cmdModoPrg.Transmit(";CR;2;A;");
                 bool requestResult = Sender.MakeRequest("receipt_format", parameters, false);
                 if (!requestResult)
@@ -152,7 +152,7 @@ namespace ZigbeeLib.WebCommandsProcessors
                     ZigbeeTransmit ZigbeeInterface = new ZigbeeTransmit(Parameters["pcc"], Sender.Port, backgroundWorker1);
                     logger.Trace("Iniciando la transmision del formato al panel.");
                     ZigbeeInterface.TransmitBillOrReceipt(Parameters["receipt_content"], Parameters["type"] == "R");
-                    Sender.WebServer.AnswerToClient(ZigbeeInterface.TransmissionMessage, ZigbeeInterface.TransmissionMessage == "");
+                    Sender.WebServer.AnswerToClient(ZigbeeInterface.TransmissionMessage, ZigbeeInterface.TransmissionMessage != "");
 
                     if (ZigbeeInterface.TransmissionMessage.IndexOf("No fue posible") != -1)
                     {
@@ -200,6 +200,11 @@ namespace ZigbeeLib.WebCommandsProcessors
                 else
                 {
                     logger.Info("No se reestablece el CDG porque el codigo guardado no es valido: {0}", oldCdg);
+                    //Sin CDG que restablecer el envio termina aqui
+                    Dictionary<string, string> response = new Dictionary<string, string>();
+                    response.Add("finished", "1");
+                    Sender.WebServer.AnswerToClient("No se reestablece el CDG porque el codigo guardado no es valido: " + oldCdg, false, response);
+                    backgroundWorker1 = null;
                 }
             }
             catch (NullReferenceException ex)
@@ -218,11 +223,12 @@ namespace ZigbeeLib.WebCommandsProcessors
         }
         public void CancelCommand(object sender)
         {
-            if (backgroundWorker1 != null)
+            BackgroundWorker worker = backgroundWorker1;
+            if (worker != null)
             {
                 logger.Warn("Cancelando el Envio de Recibos...");
-                backgroundWorker1.CancelAsync();
-                backgroundWorker1.Dispose();
+                worker.CancelAsync();
+                worker.Dispose();
                 Sender.WebServer.AnswerToClient("El Envio de Formato Cancelado...", true);
             }
         }

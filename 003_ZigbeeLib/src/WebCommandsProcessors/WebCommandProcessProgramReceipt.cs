@@ -147,7 +147,7 @@ namespace ZigbeeLib.WebCommandsProcessors
             catch(Exception){
                 logger.Debug("No fue posible el envio del formato. Se deben reestablecer los codigos de los cdgs");
             }
-            Sender.WebServer.AnswerToClient(zt.TransmissionMessage, (zt.TransmissionMessage == ""));
+            Sender.WebServer.AnswerToClient(zt.TransmissionMessage, (zt.TransmissionMessage != ""));
             if (zt.TransmissionMessage.IndexOf("No fue posible") != -1)
             {
                 logger.Error(zt.TransmissionMessage);

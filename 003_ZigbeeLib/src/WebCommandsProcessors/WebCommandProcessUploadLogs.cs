@@ -53,7 +53,7 @@ namespace ZigbeeLib.WebCommandsProcessors
                 {
 
                     zip.AddDirectory(System.IO.Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, "logs"));
-                    zip.Save(filezip);
+                    zip.Save(System.AppDomain.CurrentDomain.BaseDirectory + filezip);
                 }
 
                 return System.AppDomain.CurrentDomain.BaseDirectory + filezip;
@@ -69,7 +69,7 @@ namespace ZigbeeLib.WebCommandsProcessors
         private bool SendMail(string From, string To, string Message, string Subject, string PathAttachments = null)
         {
             string fileToAttach = PathAttachments.Replace(AppDomain.CurrentDomain.BaseDirectory.ToString(), "");
-            System.IO.FileStream fileStream = new System.IO.FileStream(fileToAttach, System.IO.FileMode.OpenOrCreate);
+            System.IO.FileStream fileStream = new System.IO.FileStream(PathAttachments, System.IO.FileMode.OpenOrCreate);
             SmtpClient mySmtpClient = new SmtpClient();
             try
             {
@@ -84,7 +84,7 @@ namespace ZigbeeLib.WebCommandsProcessors
                 mySmtpClient.EnableSsl = true;
                 mySmtpClient.DeliveryMethod = SmtpDeliveryMethod.Network;
                 mySmtpClient.UseDefaultCredentials = false;
-                mySmtpClient.Credentials = new System.Net.NetworkCredential("soporte1@soporte.example", "<SMTP_PASSWORD>");
+                mySmtpClient.Credentials = new System.Net.NetworkCredential(Sender.SmtpUser, Sender.SmtpPassword);
 
                 mySmtpClient.Host = Sender.Smtp;
 
@@ -107,7 +107,7 @@ namespace ZigbeeLib.WebCommandsProcessors
                 fileStream.Dispose();
                 System.IO.File.Delete(PathAttachments);
 
-                Sender.WebServer.AnswerToClient("No fue posible enviar el correo con las bitácoras", false);
+                Sender.WebServer.AnswerToClient("No fue posible enviar el correo con las bitácoras", true);
                 return false;
             }
             return true;
@@ -142,7 +142,7 @@ namespace ZigbeeLib.WebCommandsProcessors
             else
             {
                 logger.Warn("Error de red al envíar las bitácoras. Examinar bitácoras");
-                Sender.WebServer.AnswerToClient("Error de red al envíar las bitácoras. Examinar bitácoras", false);
+                Sender.WebServer.AnswerToClient("Error de red al envíar las bitácoras. Examinar bitácoras", true);
                 return false;
             }
             return true;
