@@ -244,7 +244,7 @@ namespace ZigbeeLib
             switch (frame_position)
             {
                 /*-------------------------------------------------*/
-                case 3: //Parte intermedia de paquete
+                case ZigbeeProtocol.POSICION_CONTINUACION: //Parte intermedia de paquete
                     //Convierte los tres bytes del pcc en un string
                     pcc = this._encoding.GetString(Slice(payload, 0, 3));
 
@@ -268,7 +268,7 @@ namespace ZigbeeLib
 
                     break;
                 /*-------------------------------------------------*/
-                case 4: //Parte final del paquete
+                case ZigbeeProtocol.POSICION_FINAL: //Parte final del paquete
                     pcc = this._encoding.GetString(Slice(payload, 0, 3));
                     if (DiscardIfOverflow(pcc, payload_length))
                     {
@@ -306,7 +306,7 @@ namespace ZigbeeLib
 
                     break;
                 /*-------------------------------------------------*/
-                case 2: //Parte inicial del paquete
+                case ZigbeeProtocol.POSICION_INICIAL: //Parte inicial del paquete
                     pcc = this._encoding.GetString(Slice(payload, 0, 3));
 
                     //Le asigna un espacio a _multiframe viejo, en caso de existir
@@ -330,7 +330,7 @@ namespace ZigbeeLib
 
                     break;
                 /*-------------------------------------------------*/
-                case (byte)5: //Es un paquete único
+                case ZigbeeProtocol.POSICION_UNICO: //Es un paquete único
                     this.Frame = payload;
                     this.Length = payload_length;
                     break;

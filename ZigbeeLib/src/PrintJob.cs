@@ -330,7 +330,7 @@ namespace ZigbeeLib
                 }
                 last = _queue.Peek();
                 logger.Trace("Intento {0}. Linea --{1}-- Consec {2} Impresora {3}", this._printTry, last, this._prt.Consecutive, _prt.Pcc);
-                _prt = ZigbeeProtocol.Data2StxEtx(_prt.Pcc, last, _prt.Consecutive, 1, 5);
+                _prt = ZigbeeProtocol.Data2StxEtx(_prt.Pcc, last, _prt.Consecutive, 1, ZigbeeProtocol.POSICION_UNICO);
                 _port.Write(_prt);
                 _last_consecutive = _prt.Consecutive;                
                 _printTry++;

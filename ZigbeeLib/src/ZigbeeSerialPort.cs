@@ -437,7 +437,7 @@ namespace ZigbeeLib
                 }
 
                 //Si llego el paquete final.. o un ACK/NACK , o todo el paquete completo... y NO hay ERROR DE POSICION
-                if ((auxPcc.Position == (byte)4 || auxPcc.Position == (byte)5))
+                if (auxPcc.Position == ZigbeeProtocol.POSICION_FINAL || auxPcc.Position == ZigbeeProtocol.POSICION_UNICO)
                 {
                     
                     if (auxPcc.ChecksumError)

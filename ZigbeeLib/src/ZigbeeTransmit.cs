@@ -161,7 +161,7 @@ namespace ZigbeeLib
                 {
                     _lineToTransmit = _queue.Peek();
                 }
-                _pcc = ZigbeeProtocol.Data2StxEtx(_pcc.Pcc, _lineToTransmit, _pcc.Consecutive, 1, 5);
+                _pcc = ZigbeeProtocol.Data2StxEtx(_pcc.Pcc, _lineToTransmit, _pcc.Consecutive, 1, ZigbeeProtocol.POSICION_UNICO);
                 try
                 {
                     if (IsTransmiting)
