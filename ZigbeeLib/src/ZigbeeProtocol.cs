@@ -324,20 +324,14 @@ namespace ZigbeeLib
             int correction = 0;
             if (raw_frame[8] < 50)
             {
-                byte old_version = (byte)raw_frame[8];
+                version = raw_frame[8];
 
-                version = (byte)raw_frame[8];
-
-                byte position = (byte)raw_frame[9];
+                frame_position = raw_frame[9];
 
                 checksum = (byte)(checksum ^ raw_frame[8]);
                 checksum = (byte)(checksum ^ raw_frame[9]);
 
-                byte check_sum = raw_frame[10];
                 checksum = (byte)(checksum ^ raw_frame[10]);
-
-
-                frame_position = position;
 
 
                 start_data_position = 11;
@@ -376,7 +370,7 @@ namespace ZigbeeLib
 
             //Retorna el objeto PccPackage
             PccPackage pkg = PccPackage.factory(pcc_string);
-            pkg.Consecutive = (byte)consecutivo;
+            pkg.Consecutive = consecutivo;
             Array.Resize(ref trama, i); //Se ajusta el tamaño del array a lo que realmente existe
             pkg.addBytes(trama, i, frame_position); //i es el numero de antes de los bytes... solo llena lo que se tiene de información
             pkg.Checksum = checksum;
@@ -384,7 +378,7 @@ namespace ZigbeeLib
 
             pkg.SizeError = (tamano_trama != i + correction);
             pkg.Error = (checksum_raw != checksum);
-            pkg.FrameVersion = (byte)version;
+            pkg.FrameVersion = version;
 
             if (frame_position == POSICION_INICIAL || frame_position == POSICION_UNICO)
             {
@@ -413,8 +407,6 @@ namespace ZigbeeLib
         {
             string type = "UK";
             string data_string = System.Text.Encoding.UTF8.GetString(frame);
-
-            string tmp = pcc_name.Substring(0, 2);
 
             if (frame.Length >= 4 && data_string.Substring(0, 1) == ";" && data_string.Substring(3, 1) == ";")
             {//Nueva forma de indicar el estado de la impresora

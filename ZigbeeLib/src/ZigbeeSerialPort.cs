@@ -229,11 +229,11 @@ namespace ZigbeeLib
                     default:
                         if (auxChar < 32 || auxChar > 126)
                         {
-                            clean_string += ("~").ToString();
+                            clean_string += "~";
                         }
                         else
                         {
-                            clean_string += ((char) auxChar).ToString(); 
+                            clean_string += (char) auxChar;
                         }
                         break;
                 }
@@ -253,7 +253,7 @@ namespace ZigbeeLib
             s = s.Replace(" ", "");
             byte[] buffer = new byte[s.Length / 2];
             for (int i = 0; i < s.Length; i += 2)
-                buffer[i / 2] = (byte)Convert.ToByte(s.Substring(i, 2), 16);
+                buffer[i / 2] = Convert.ToByte(s.Substring(i, 2), 16);
             return buffer;
         }
 
