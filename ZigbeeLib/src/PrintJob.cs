@@ -131,7 +131,7 @@ namespace ZigbeeLib
             }
             if (saleDict.ContainsKey("ppu"))
                 printable = printable.Replace("?P", saleDict["ppu"]);
-            if (saleDict.ContainsKey("total") && saleDict.ContainsKey("total"))
+            if (saleDict.ContainsKey("total"))
                 printable = printable.Replace("?Q", saleDict["total"] + "?S\\n\\r?NImpresion Admin?S\\n\\r");
             if (saleDict.ContainsKey("recibo"))
                 printable = printable.Replace("?I", saleDict["recibo"]);
@@ -189,7 +189,7 @@ namespace ZigbeeLib
             printable = printable.Replace("\r\n","\n\r");
 
             // Reemplazar UNICODE
-            string final =  printable.Replace("%20", " ")
+            return printable.Replace("%20", " ")
                 .Replace("%0A", "\n")
                 .Replace("%0D", "\r")
                 .Replace("%C3%A1", "a")
@@ -206,7 +206,6 @@ namespace ZigbeeLib
                 .Replace("%C3%8F", "I")
                 .Replace("%C3%B1", "n")
                 .Replace("%C3%91", "N");
-            return final;
         }
 
         public static String PrintableTemplateToCommands(String template)

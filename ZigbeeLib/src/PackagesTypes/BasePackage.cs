@@ -14,7 +14,6 @@ namespace ZigbeeLib.PackagesTypes
          string[] splFrame = frm.Split(';');
          this.Pcc = splFrame[0];
          this.Transaction = splFrame[1];
-         string Code;
          string val = string.Empty;
          this.Labels = new Dictionary<string,string>();
          for (int i = 2; i < splFrame.Length; i++)
@@ -23,7 +22,6 @@ namespace ZigbeeLib.PackagesTypes
             {
                continue;
             }
-            Code = splFrame[i].Substring(0, 2);
             val = splFrame[i].Substring(2);
             this.Labels[splFrame[i].Substring(0,2)] = val;
             switch (splFrame[i].Substring(0, 2))

@@ -150,7 +150,6 @@ namespace ZigbeeLib.WebCommandsProcessors
             {
                 //Se recibio ACK de comando
                 Dictionary<string, string> parameters = new Dictionary<string, string>();
-                string[] sPart = sCmd.Split(';');
                 parameters.Add("pcc", pcc.Pcc);
                 Sender.WebServer.AnswerToClient("Comando ChangeBill Procesado", false, parameters);
                 logger.Trace("Se recibio Respuesta: {0} al comando ChangeBill", sCmd);

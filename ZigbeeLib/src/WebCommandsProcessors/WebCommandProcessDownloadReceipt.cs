@@ -41,8 +41,7 @@ namespace ZigbeeLib.WebCommandsProcessors
 
             if (parameters.ContainsKey("cancelReceipt") == true)
             {
-                ThreadStart ts = () => CancelCommand(sender);
-                Thread thread = new Thread(ts);
+                Thread thread = new Thread(() => CancelCommand(sender));
                 thread.Start();
             }
             else if (parameters.ContainsKey("statusReceipt") == true)
@@ -76,8 +75,7 @@ namespace ZigbeeLib.WebCommandsProcessors
                 #region "Lado Servidor"
                 oldCdg = string.Empty;
                 cmdModoPrg.Transmit(";CR;2;A;");
-                bool requestResult = Sender.MakeRequest("receipt_format", parameters, false);
-                if (!requestResult)
+                if (!Sender.MakeRequest("receipt_format", parameters, false))
                 {
                     string billOrReceipt = parameters["type"] == "R" ? "Recibo" : "Factura";
                     logger.Error("No se pudo descargar el formato {0} de las integraciones. Revisar las bitacoras", billOrReceipt);

@@ -55,9 +55,8 @@ namespace ZigbeeLib.WebCommandsProcessors
 
         protected void OnCommandExecuted(Dictionary<String, String> parameters)
         {
-            Dictionary<String, String> tmp = parameters;
             if (CommandExecutedEvent != null)
-                CommandExecutedEvent(this, tmp);
+                CommandExecutedEvent(this, parameters);
         }
     }
 }

@@ -24,11 +24,9 @@ namespace ZigbeeLib.WebCommandsProcessors
         public void ExecuteCommand(Controller sender, Dictionary<string, string> parameters)
         {
             Sender = sender;
-            bool sendLogs = false;
-
             System.Threading.Thread thread = new System.Threading.Thread(() =>
             {
-                sendLogs = UploadLogs(Sender.PccList);
+                UploadLogs(Sender.PccList);
             });
             thread.Start();
             
@@ -68,7 +66,7 @@ namespace ZigbeeLib.WebCommandsProcessors
 
         private bool SendMail(string From, string To, string Message, string Subject, string PathAttachments = null)
         {
-            string fileToAttach = PathAttachments.Replace(AppDomain.CurrentDomain.BaseDirectory.ToString(), "");
+            string fileToAttach = PathAttachments.Replace(AppDomain.CurrentDomain.BaseDirectory, "");
             System.IO.FileStream fileStream = new System.IO.FileStream(PathAttachments, System.IO.FileMode.OpenOrCreate);
             SmtpClient mySmtpClient = new SmtpClient();
             try
