@@ -230,11 +230,11 @@ namespace ZigbeeLib
 
         public static String replaceCommands(String input)
         {
-            var replAayBB = new Regex(@"\?\D", RegexOptions.IgnoreCase);
-            var matchAayBB = replAayBB.Matches(input);
-            if (matchAayBB.Count > 0)
+            var templateCode = new Regex(@"\?\D", RegexOptions.IgnoreCase);
+            var templateCodes = templateCode.Matches(input);
+            if (templateCodes.Count > 0)
             {
-                foreach (Match match in matchAayBB)
+                foreach (Match match in templateCodes)
                 {
                     input = input.Replace(match.Value, "");
                 }

@@ -139,13 +139,13 @@ namespace ZigbeeLib
                     string sHttpVersion = sBuffer.Substring(iVersionStart, Math.Min(8, sBuffer.Length - iVersionStart));
                     string sRequest = sBuffer.Substring(0, iVersionStart - 1).Trim();
 
-                    JsonMessage t = new JsonMessage();
-                    t.data.Add("command","none");
-                    t.message = "Peticion recibida el " + DateTime.Now;
-                    t.error = true;
-                    t.timestamp = DateTime.Now.ToString("yyyyMMddHHmmss");
-                    t.data = new Dictionary<string, string>();
-                    string answer = "callbackFunc(" + JsonConvert.SerializeObject(t) + ")";
+                    JsonMessage defaultAnswer = new JsonMessage();
+                    defaultAnswer.data.Add("command","none");
+                    defaultAnswer.message = "Peticion recibida el " + DateTime.Now;
+                    defaultAnswer.error = true;
+                    defaultAnswer.timestamp = DateTime.Now.ToString("yyyyMMddHHmmss");
+                    defaultAnswer.data = new Dictionary<string, string>();
+                    string answer = "callbackFunc(" + JsonConvert.SerializeObject(defaultAnswer) + ")";
                     Dictionary<string, string> parameters = ParseRequestUri(sRequest);
                     //Una respuesta que llego despues de la espera de la peticion anterior no es de esta peticion
                     this.AnswerToClient(null, false, new Dictionary<string, string>());

@@ -327,7 +327,7 @@ namespace ZigbeeLib
             String zigbee_port = GetZigbeePortNames();
 
             //se define un flag para indicar si el puerto detectado por consulta de nombres cambio respecto al actual
-            bool only_one_port = false;
+            bool port_changed = false;
             //Si no se consulta y solo existe un puerto disponible (el que se uso para la instalación del USB)
             //se considera que este es el que debe abrir, PERO se trata de usar la consulta (Hash por nombres)
             if (zigbee_port == string.Empty && available_ports.Length == 1 && !is_serial)
@@ -343,7 +343,7 @@ namespace ZigbeeLib
                 if (zigbee_port != this.PortName)
                 {
                     Console.WriteLine(String.Format("Puerto COM cambio de {0} a {1}. Aplicando nueva configuracion",this.PortName, zigbee_port ));
-                    only_one_port = true;
+                    port_changed = true;
                 }
 
                 this.PortName = zigbee_port;
@@ -360,7 +360,7 @@ namespace ZigbeeLib
                 return false;
             }
 
-            if (this.IsOpen && only_one_port != false)
+            if (this.IsOpen && port_changed)
             {
                 Console.WriteLine("Cerrando el puerto puerto primero antes de cambiarlo");
                 this.Close();

@@ -19,7 +19,7 @@ namespace ZigbeeLib.WebCommandsProcessors
         /// <summary>
         /// BackGround Worker para envio del Formato al Panel reportando Progreso
         /// </summary>
-        public static BackgroundWorker backgroundWorker1;
+        public static BackgroundWorker WorkerSendFormat;
         private string oldCdg = string.Empty;
         /// <summary>
         /// Execute command web interface and executes request to get receipt
@@ -54,19 +54,19 @@ namespace ZigbeeLib.WebCommandsProcessors
                 logger.Debug("Cambiando el CDG antes de enviar el formato");
                 cmdModoPrg.Transmit(";CR;2;C;CDG000;;;;;");
                 //Inicializar el thread para envio del Formato al Panel, con Reporte de progreso.
-                if (backgroundWorker1 == null)
+                if (WorkerSendFormat == null)
                 {
-                    backgroundWorker1 = new BackgroundWorker();
-                    backgroundWorker1.WorkerReportsProgress = true;
-                    backgroundWorker1.WorkerSupportsCancellation = true;
-                    backgroundWorker1.DoWork += new DoWorkEventHandler(backgroundWorker1_DoWork);
-                    backgroundWorker1.ProgressChanged += new ProgressChangedEventHandler(backgroundWorker1_ProgressChanged);
-                    backgroundWorker1.RunWorkerCompleted += new RunWorkerCompletedEventHandler(backgroundWorker1_RunWorkerCompleted);
+                    WorkerSendFormat = new BackgroundWorker();
+                    WorkerSendFormat.WorkerReportsProgress = true;
+                    WorkerSendFormat.WorkerSupportsCancellation = true;
+                    WorkerSendFormat.DoWork += new DoWorkEventHandler(WorkerSendFormat_DoWork);
+                    WorkerSendFormat.ProgressChanged += new ProgressChangedEventHandler(WorkerSendFormat_ProgressChanged);
+                    WorkerSendFormat.RunWorkerCompleted += new RunWorkerCompletedEventHandler(WorkerSendFormat_RunWorkerCompleted);
                 }
 
-                if (backgroundWorker1.IsBusy != true)
+                if (WorkerSendFormat.IsBusy != true)
                 {
-                    backgroundWorker1.RunWorkerAsync();
+                    WorkerSendFormat.RunWorkerAsync();
                 }
                 #endregion
             }
@@ -109,7 +109,7 @@ namespace ZigbeeLib.WebCommandsProcessors
             //Guardar el codigo CDG enviado por el PCC antes de enviar el formato.
             if (frame.IndexOf("CR;2;A") > 0 &&
                 frame.IndexOf(";CDG") > 0 &&
-                backgroundWorker1 == null &&
+                WorkerSendFormat == null &&
                 parts.Length > 12 &&
                 parts[12] != "CDG000")
             {
@@ -120,13 +120,13 @@ namespace ZigbeeLib.WebCommandsProcessors
             if (frame.IndexOf("CR;2;A") > 0 &&
                 parts.Length > 12 &&
                 parts[12] == "CDG000" &&
-                backgroundWorker1 == null)
+                WorkerSendFormat == null)
             {
                 logger.Info("Se ha Cambiado el codigo del cdg a CDG000");
                 return;
             }
             if (frame.IndexOf("CR;2;A") > 0 &&
-                backgroundWorker1 != null &&
+                WorkerSendFormat != null &&
                 parts.Length > 12 &&
                 parts[12] == oldCdg)
             {
@@ -134,20 +134,20 @@ namespace ZigbeeLib.WebCommandsProcessors
                 Dictionary<string, string> response = new Dictionary<string, string>();
                 response.Add("finished", "1");
                 Sender.WebServer.AnswerToClient(ZigbeeInterface.TransmissionMessage, false, response);
-                backgroundWorker1 = null;
+                WorkerSendFormat = null;
             }
         }
         
         /// <summary>
         /// Evento que inicia el envio del Formato al Panel
         /// </summary>
-        private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
+        private void WorkerSendFormat_DoWork(object sender, DoWorkEventArgs e)
         {
             try
             {
                 if (Parameters != null)
                 {
-                    ZigbeeTransmit ZigbeeInterface = new ZigbeeTransmit(Parameters["pcc"], Sender.Port, backgroundWorker1);
+                    ZigbeeTransmit ZigbeeInterface = new ZigbeeTransmit(Parameters["pcc"], Sender.Port, WorkerSendFormat);
                     logger.Trace("Iniciando la transmision del formato al panel.");
                     ZigbeeInterface.TransmitBillOrReceipt(Parameters["receipt_content"], Parameters["type"] == "R");
                     Sender.WebServer.AnswerToClient(ZigbeeInterface.TransmissionMessage, ZigbeeInterface.TransmissionMessage != "");
@@ -174,7 +174,7 @@ namespace ZigbeeLib.WebCommandsProcessors
         /// <summary>
         /// Evento que captura el progreso del envio del Formato al Panel
         /// </summary>
-        private void backgroundWorker1_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        private void WorkerSendFormat_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             resp = new Dictionary<string, string>();
             resp.Add("statusReceipt", "");
@@ -185,7 +185,7 @@ namespace ZigbeeLib.WebCommandsProcessors
         /// <summary>
         /// Evento que sucede cuando ha finalizado de enviar el Formato al Panel
         /// </summary>
-        private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void WorkerSendFormat_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             try
             {
@@ -202,7 +202,7 @@ namespace ZigbeeLib.WebCommandsProcessors
                     Dictionary<string, string> response = new Dictionary<string, string>();
                     response.Add("finished", "1");
                     Sender.WebServer.AnswerToClient("No se reestablece el CDG porque el codigo guardado no es valido: " + oldCdg, false, response);
-                    backgroundWorker1 = null;
+                    WorkerSendFormat = null;
                 }
             }
             catch (NullReferenceException ex)
@@ -214,14 +214,14 @@ namespace ZigbeeLib.WebCommandsProcessors
         }
         public void GetStatus(object sender)
         {
-            if (backgroundWorker1 != null && !backgroundWorker1.IsBusy)
+            if (WorkerSendFormat != null && !WorkerSendFormat.IsBusy)
             {
                 Sender.WebServer.AnswerToClient("stop", true);
             }
         }
         public void CancelCommand(object sender)
         {
-            BackgroundWorker worker = backgroundWorker1;
+            BackgroundWorker worker = WorkerSendFormat;
             if (worker != null)
             {
                 logger.Warn("Cancelando el Envio de Recibos...");

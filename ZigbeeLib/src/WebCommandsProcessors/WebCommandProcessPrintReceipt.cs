@@ -117,14 +117,14 @@ namespace ZigbeeLib.WebCommandsProcessors
             }
             catch (Exception e)
             {
-                String o = "";
+                String data = "";
                 foreach (KeyValuePair<string, string> kvp in parameters) {
-                    o += String.Format("{0}: {1}, ", kvp.Key, kvp.Value);
+                    data += String.Format("{0}: {1}, ", kvp.Key, kvp.Value);
                 }
                 logger.Error("Ocurrio un error al intentar reimprimir una venta. Verificar que la plantilla no este vacia. Mas informacion en la bitacora");
                 Sender.WebServer.AnswerToClient(String.Format("Ocurrio un error al intentar reimprimir la venta. Verificar que la plantilla no este vacia. Mas informacion en la bitacora"), true);
                 logger.Trace(e.Message);
-                logger.Trace(o);
+                logger.Trace(data);
                 return false;
             }
             PrintJob job = new PrintJob(parameters["prt"], Sender.Port);

@@ -82,9 +82,9 @@ namespace ZigbeeLib.WebCommandsProcessors
                 WorkerSendFormat = new BackgroundWorker();
                 WorkerSendFormat.WorkerReportsProgress = true;
                 WorkerSendFormat.WorkerSupportsCancellation = true;
-                WorkerSendFormat.DoWork += new DoWorkEventHandler(this.backgroundWorker1_DoWork);
-                WorkerSendFormat.ProgressChanged += new ProgressChangedEventHandler(this.backgroundWorker1_ProgressChanged);
-                WorkerSendFormat.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.backgroundWorker1_RunWorkerCompleted);
+                WorkerSendFormat.DoWork += new DoWorkEventHandler(this.WorkerSendFormat_DoWork);
+                WorkerSendFormat.ProgressChanged += new ProgressChangedEventHandler(this.WorkerSendFormat_ProgressChanged);
+                WorkerSendFormat.RunWorkerCompleted += new RunWorkerCompletedEventHandler(this.WorkerSendFormat_RunWorkerCompleted);
                 WorkerSendFormat.RunWorkerAsync();
             }
             else if (((dataSTR.IndexOf("CR;2;A") > 0) && (WorkerSendFormat != null) && (partes.Length > 12) && (partes[12] == this.oldCdg)))
@@ -97,7 +97,7 @@ namespace ZigbeeLib.WebCommandsProcessors
             }
         }
 
-        private void backgroundWorker1_DoWork(object sender, DoWorkEventArgs e)
+        private void WorkerSendFormat_DoWork(object sender, DoWorkEventArgs e)
         {
             string vType = string.Empty;
             if (Parameters.ContainsKey("bill"))
@@ -158,7 +158,7 @@ namespace ZigbeeLib.WebCommandsProcessors
             }
         }
 
-        private void backgroundWorker1_ProgressChanged(object sender, ProgressChangedEventArgs e)
+        private void WorkerSendFormat_ProgressChanged(object sender, ProgressChangedEventArgs e)
         {
             resp.Clear();
             resp.Add("statusReceipt", "");
@@ -166,7 +166,7 @@ namespace ZigbeeLib.WebCommandsProcessors
             this.logger.Info(e.UserState.ToString());
         }
 
-        private void backgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
+        private void WorkerSendFormat_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
             //Restablecer codigo
             this.logger.Debug("Restableciendo codigos CDG1: {0}, CDG2: {1}", oldCdg, oldCdg2);
